@@ -783,7 +783,7 @@ public sealed class MainForm : Form
             try
             {
                 using var response = await translationHttp.GetAsync(url);
-                if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests || (int)response.StatusCode >= 500)
+                if (response.StatusCode == (System.Net.HttpStatusCode)429 || (int)response.StatusCode >= 500)
                 {
                     if (attempt == 0) { await Task.Delay(750); continue; }
                     return await TranslateGoogleFallbackAsync(text, safeSource, target);
@@ -1001,7 +1001,7 @@ public sealed class MainForm : Form
             logoStream.CopyTo(logoBytes);
             var logoDataUri = "data:image/png;base64," + Convert.ToBase64String(logoBytes.ToArray());
             // If the logo resource is missing, the placeholder token is left in the page.
-            html = html.Replace("__APP_LOGO_DATA__", logoDataUri, StringComparison.Ordinal);
+            html = html.Replace("__APP_LOGO_DATA__", logoDataUri);
         }
 
         return html;
