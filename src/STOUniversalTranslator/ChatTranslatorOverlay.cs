@@ -409,7 +409,7 @@ window.chrome?.webview?.addEventListener('message',ev=>{
  if(m.type==='reset'){chatMessages=[];npcMessages=[];emoteMessages=[];systemMessages=[];render()}
  else if(m.type==='messages'){(m.messages||[]).forEach(x=>{const c=categoryOf(x);if(c==='SYSTEM')systemMessages.push(x);else if(c==='NPC')npcMessages.push(x);else if(c==='EMOTE')emoteMessages.push(x);else if(c==='CHAT')chatMessages.push(x)});if(chatMessages.length>100)chatMessages=chatMessages.slice(-100);if(npcMessages.length>100)npcMessages=npcMessages.slice(-100);if(emoteMessages.length>100)emoteMessages=emoteMessages.slice(-100);if(systemMessages.length>100)systemMessages=systemMessages.slice(-100);render()}
  else if(m.type==='settings'){showOriginal=!!m.showOriginal;render()}
- else if(m.type==='state'){$('status').textContent=m.paused?'PAUSED / FROZEN':(m.clickThrough?'MONITORING · CLICK-THROUGH':'MONITORING · ACTIVE');$('status').className=m.paused?'sub paused':'sub';}
+ else if(m.type==='state'){$('status').textContent=m.paused?'PAUSED / FROZEN':(m.clickThrough?'MONITORING · CLICK-THROUGH':'MONITORING · ACTIVE');$('status').className=m.paused?'sub paused':'sub';showOriginal=!!m.showOriginal;render()}
 });
 </script></body></html>
 """;

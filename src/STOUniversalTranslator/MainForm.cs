@@ -905,6 +905,7 @@ public sealed class MainForm : Form
             // that is already ready, so the replay happens either way.
             chatTranslatorOverlay.CoreReady += ReplayActiveChatToOverlay;
             chatTranslatorOverlay.FormClosing += (_, _) => SaveChatTranslatorSettings();
+            chatTranslatorOverlay.SaveLayoutRequested += SaveChatTranslatorSettings;
             chatTranslatorOverlay.FormClosed += (_, _) =>
             {
                 SaveChatTranslatorSettings();
