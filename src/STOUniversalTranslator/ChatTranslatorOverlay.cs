@@ -127,6 +127,8 @@ public sealed class ChatTranslatorOverlayForm : Form
         resizeGrip.MouseMove += ResizeGripMouseMove;
         resizeGrip.MouseUp += ResizeGripMouseUp;
         Controls.Add(resizeGrip);
+        // The web view was added first and so lies above the grip until this brings it forward.
+        resizeGrip.BringToFront();
         Resize += (_, _) =>
         {
             // Keeps the grip above the docked web view and any control added later, such as the
