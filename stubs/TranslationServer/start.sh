@@ -11,7 +11,9 @@ hosts="api.mymemory.translated.net translate.googleapis.com libretranslate.com"
 
 if [ ! -f "$certs/server.crt" ]; then
     mkdir -p "$certs"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=Translation stand-in CA" \
+    # Each CA gets its own name: Mono picks an issuer by name, and a CA of an earlier checkout
+    # stays in its store.
+    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=Translation stand-in CA $(date +%s%N)" \
         -keyout "$certs/ca.key" -out "$certs/ca.crt" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=api.mymemory.translated.net" \
         -keyout "$certs/server.key" -out "$certs/server.csr" 2>/dev/null
