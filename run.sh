@@ -14,7 +14,6 @@ if [ -n "$missing" ]; then
 fi
 
 dotnet build -nologo -v q src/STOUniversalTranslator
-dotnet build -nologo -v q -c Release stubs/TranslationServer
 stubs/TranslationServer/start.sh
 
 if [ -z "$DISPLAY" ] || [ "$1" = test ]; then

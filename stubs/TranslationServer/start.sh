@@ -30,7 +30,7 @@ if [ -f "$certs/server-$port.pid" ]; then
     kill "$pid" 2>/dev/null || true
     while kill -0 "$pid" 2>/dev/null; do sleep 0.2; done
 fi
-[ -f "$here/bin/Release/net10.0/TranslationServer.dll" ] || dotnet build -c Release "$here" >/dev/null
+[ -f "$here/bin/Release/net10.0/TranslationServer.dll" ] || dotnet build -nologo -v q -c Release "$here"
 dotnet "$here/bin/Release/net10.0/TranslationServer.dll" --urls "https://127.0.0.1:$port" \
     --Kestrel:Certificates:Default:Path="$certs/server.crt" --Kestrel:Certificates:Default:KeyPath="$certs/server.key" \
     --Logging:LogLevel:Default=Warning "$@" >"$certs/server-$port.log" 2>&1 &

@@ -68,7 +68,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             lock (outputLock)
             {
-                Console.Out.WriteLine(webMessageAsJson.Replace("\r", "").Replace("\n", ""));
+                Console.Out.WriteLine(webMessageAsJson);
                 Console.Out.Flush();
             }
         }
