@@ -11,16 +11,17 @@ hosts="api.mymemory.translated.net translate.googleapis.com libretranslate.com"
 
 if [ ! -f "$certs/server.crt" ]; then
     mkdir -p "$certs"
-    # Each CA gets its own name: Mono picks an issuer by name, and a CA of an earlier checkout
-    # stays in its store.
-    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=Translation stand-in CA $(date +%s%N)" \
+    # Each CA gets its own name and file: Mono picks an issuer by name, and another checkout's CA
+    # stays trusted beside it.
+    name="translation-stand-in-$(date +%s%N)"
+    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=$name" \
         -keyout "$certs/ca.key" -out "$certs/ca.crt" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=api.mymemory.translated.net" \
         -keyout "$certs/server.key" -out "$certs/server.csr" 2>/dev/null
     printf 'subjectAltName=%s\n' "$(printf 'DNS:%s,' $hosts | sed 's/,$//')" > "$certs/ext.cnf"
     openssl x509 -req -in "$certs/server.csr" -CA "$certs/ca.crt" -CAkey "$certs/ca.key" -CAcreateserial \
         -days 365 -extfile "$certs/ext.cnf" -out "$certs/server.crt" 2>/dev/null
-    cp "$certs/ca.crt" /usr/local/share/ca-certificates/translation-stand-in.crt
+    cp "$certs/ca.crt" "/usr/local/share/ca-certificates/$name.crt"
     update-ca-certificates >/dev/null 2>&1
 fi
 grep -q "^127.0.0.1 $hosts\$" /etc/hosts || echo "127.0.0.1 $hosts" >> /etc/hosts
