@@ -166,7 +166,8 @@ public sealed class ChatTranslatorOverlayForm : Form
     }
 
     /// <summary>
-    /// Runs after the page loads. It flushes everything queued so far, then raises CoreReady.
+    /// Runs after the page loads. Unless paused, it flushes everything queued so far; then it
+    /// raises CoreReady.
     /// </summary>
     private void OverlayNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
@@ -174,7 +175,8 @@ public sealed class ChatTranslatorOverlayForm : Form
         coreReady = true;
         UpdateWebViewScale();
         SendOverlayState();
-        if (pending.Count > 0)
+        // While paused the queue stays for SetPaused to replay on resume.
+        if (!paused && pending.Count > 0)
         {
             // Snapshot before clearing, so the serialized batch still holds the queued messages.
             var queued = pending.ToArray();
@@ -249,7 +251,7 @@ public sealed class ChatTranslatorOverlayForm : Form
         if (!paused && pending.Count > 0)
         {
             // The queue is cleared before replay because AddMessages puts messages back into it
-            // while CoreWebView2 is still null.
+            // while the page has not loaded yet.
             var queued = pending.ToArray();
             pending.Clear();
             AddMessages(queued);
@@ -270,9 +272,9 @@ public sealed class ChatTranslatorOverlayForm : Form
         // sequence throws.
         var arr = messages.Where(x => !string.IsNullOrWhiteSpace(x.Original)).ToArray();
         if (arr.Length == 0) return;
-        // While paused or before the web view exists, messages build up in pending with no size
-        // limit. The page keeps only the last 100 per category.
-        if (paused || webView.CoreWebView2 == null)
+        // While paused or before the page has loaded (it has no listener yet), messages build up
+        // in pending with no size limit. The page keeps only the last 100 per category.
+        if (paused || !IsCoreReady)
         {
             pending.AddRange(arr);
             return;
@@ -398,9 +400,9 @@ function isSystem(m){return categoryOf(m)==='SYSTEM'}
 function activeMessages(){return activeTab==='system'?systemMessages:activeTab==='npc'?npcMessages:activeTab==='emote'?emoteMessages:chatMessages}
 function render(){
  const feed=$('feed');if(!feed)return;const wasBottom=feed.scrollHeight-feed.scrollTop-feed.clientHeight<40;const arr=activeMessages();feed.innerHTML='';
+ if($('chatCount'))$('chatCount').textContent=chatMessages.length;if($('npcCount'))$('npcCount').textContent=npcMessages.length;if($('emoteCount'))$('emoteCount').textContent=emoteMessages.length;if($('systemCount'))$('systemCount').textContent=systemMessages.length;
  if(!arr.length){feed.innerHTML=`<div class='empty' id='empty'>${activeTab==='system'?'No system messages.':activeTab==='npc'?'No NPC messages.':activeTab==='emote'?'No emotes.':'Waiting for chat messages…'}</div>`;return;}
  arr.slice(-100).forEach(m=>{const row=document.createElement('div');row.className='row'+(isSystem(m)?' system':'');const sender=String(m.Sender??m.sender??'').trim()||'Unknown';const original=String(m.Original??m.original??'').trim();const translation=String(m.Translation??m.translation??original).trim();if(!original&&!translation)return;const channel=String(m.ChannelName??m.channelName??m.Channel??m.channel??'').trim();row.innerHTML=`<div class='sender'><span>${esc(sender)}</span>${channel?`<span class='channel'>${esc(channel)}</span>`:''}</div>${showOriginal&&original?`<div class='orig'>${esc(original)}</div><div class='arrow'>↳</div>`:''}<div class='trans'>${esc(translation)}</div>`;feed.appendChild(row);});
- if($('chatCount'))$('chatCount').textContent=chatMessages.length;if($('npcCount'))$('npcCount').textContent=npcMessages.length;if($('emoteCount'))$('emoteCount').textContent=emoteMessages.length;if($('systemCount'))$('systemCount').textContent=systemMessages.length;
  if(wasBottom||feed.scrollTop===0)feed.scrollTop=feed.scrollHeight;
 }
 function setTab(tab){activeTab=tab;['Chat','Npc','Emote','System'].forEach(x=>$('tab'+x)?.classList.toggle('active',tab===x.toLowerCase()));render()}

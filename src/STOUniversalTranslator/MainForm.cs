@@ -544,15 +544,26 @@ public sealed class MainForm : Form
                 stream.Seek(activeChatPosition, SeekOrigin.Begin);
                 using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 8192, leaveOpen: true);
                 var newLines = new List<string>();
-                string? line;
+                string? line, last = null;
                 while ((line = reader.ReadLine()) is not null)
                 {
+                    last = line;
                     if (!string.IsNullOrWhiteSpace(line)) newLines.Add(line);
                 }
                 // The reader consumed the stream to its end, so this position is the file length
-                // at read time and the next read starts after everything taken here, including a
-                // last line with no newline.
+                // at read time and the next read starts after everything taken here.
                 activeChatPosition = stream.Position;
+                // A last line with no newline is still being written: it is left for the next
+                // read, which starts at its first byte.
+                if (last is not null)
+                {
+                    stream.Seek(activeChatPosition - 1, SeekOrigin.Begin);
+                    if (stream.ReadByte() is not '\n' and not '\r')
+                    {
+                        if (!string.IsNullOrWhiteSpace(last)) newLines.RemoveAt(newLines.Count - 1);
+                        activeChatPosition -= Encoding.UTF8.GetByteCount(last);
+                    }
+                }
                 // The translation is not awaited, so the lock is held only for the file read and
                 // never during network calls.
                 if (newLines.Count > 0) _ = TranslateAndSendChatLinesAsync(newLines);
@@ -950,7 +961,11 @@ public sealed class MainForm : Form
         {
             // The last 40 non-blank lines are replayed. They go through the normal path, so they
             // also reach the main window's list.
-            var lines = File.ReadLines(activeChatFile)
+            // The game keeps the log open while appending, so share write and delete access as
+            // ReadChatIncremental does. The last piece is dropped: it is empty after a final
+            // newline, or a line still being written.
+            using var reader = new StreamReader(new FileStream(activeChatFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), Encoding.UTF8);
+            var lines = reader.ReadToEnd().Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None).SkipLast(1)
                 .Where(x => !string.IsNullOrWhiteSpace(x))
                 .TakeLast(40)
                 .ToArray();
