@@ -804,7 +804,7 @@ public sealed class MainForm : Form
                 using var doc = JsonDocument.Parse(body);
                 var quotaFinished = doc.RootElement.TryGetProperty("quotaFinished", out var quota) && quota.ValueKind == JsonValueKind.True;
                 string? translated = doc.RootElement.TryGetProperty("responseData", out var data) &&
-                                     data.TryGetProperty("translatedText", out var text2) ? text2.GetString() : null;
+                                     data.TryGetProperty("translatedText", out var translatedText) ? translatedText.GetString() : null;
                 // A reply that is blank, flagged quotaFinished, or equal to the input is treated
                 // as no translation and sent to the fallback.
                 if (!quotaFinished && !string.IsNullOrWhiteSpace(translated) && !string.Equals(translated.Trim(), text.Trim(), StringComparison.Ordinal))
